@@ -838,7 +838,7 @@ namespace PdpHotfolder
 			int resultVal;
 
 			// Obtain path to ini file (assume it is in the ./config directory)
-			string iniPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"config\setup.ini");
+			string iniPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config", "setup.ini");
 			if (!File.Exists(iniPath))
 				throw(new Exception("Cannot find INI file"));
 			// Pull relevant settings from the ini file if they exist
