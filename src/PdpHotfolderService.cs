@@ -122,8 +122,16 @@ namespace PdpHotfolder
 
 		private void OnChanged(object source, FileSystemEventArgs ev)
 		{
-			// Send a new input file to be processed
-			hotfolder.NewFileToProcess(ev.FullPath);
+			try
+			{
+				// Send a new input file to be processed
+				hotfolder.NewFileToProcess(ev.FullPath);
+			}
+			catch (Exception ex)
+			{
+				// Catch any unexpected (i.e. not properly handled) exceptions
+				eventLog.WriteEntry("UNEXPECTED ERROR OnChanged: " + ex.Message, EventLogEntryType.Error);
+			}
 		}
 
 	}
@@ -185,6 +193,8 @@ namespace PdpHotfolder
 					WriteToLogFile("Executing: \"" + settings.FfpmCommand + "\"" + 
 						sTgsCmdLine.ToString());
 					
+					// Clear the last job's results file, so that it is never read as this job's
+					File.Delete(settings.FfpmResultsFullPath);
 					// Run the FFPM transmit utility to submit the job
 					if (RunCommand(settings.FfpmCommand,sTgsCmdLine.ToString(),
 						settings.CommandTimeout,ref cmdOutput))
@@ -414,11 +424,13 @@ namespace PdpHotfolder
 				}
 				else
 				{
+					// Read the output while waiting, so the tool never blocks on a full pipe
+					r = myProcess.StandardOutput;
+					System.Threading.Tasks.Task<string> outputRead = r.ReadToEndAsync();
 					cmdExited = myProcess.WaitForExit(timeoutSeconds*1000);
 					if (cmdExited)
 					{
-						r = myProcess.StandardOutput;
-						output = r.ReadToEnd();
+						output = outputRead.Result;
 					}
 					else
 					{
