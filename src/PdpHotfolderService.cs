@@ -184,19 +184,19 @@ namespace PdpHotfolder
 					if (!IsInsideHotfolder(PdlFile))
 						throw new ApplicationException("Print file lies outside the hotfolder: " + PdlFile, null);
 					pdlSecure = SecureFileForProcessing(PdlFile);
-					StringBuilder sTgsCmdLine = new StringBuilder();
+					StringBuilder ffpmCmdLine = new StringBuilder();
 					// Create a Command Line to submit the job to the Xerox Digital Press
-					sTgsCmdLine.Append(" -p \"" + FormatPrintQueueArgs(FfpmPrintQueue).Replace("\"", "") + "\"");               
-					sTgsCmdLine.Append(" -f \"" + AddEscapeToUncPaths(pdlSecure) + "\"");                
-					sTgsCmdLine.Append(" -jt \"" + AddEscapeToUncPaths(jdfSecure) + "\"");                
-					sTgsCmdLine.Append(" -log \"" + AddEscapeToUncPaths(settings.FfpmResultsFullPath) + "\"");
+					ffpmCmdLine.Append(" -p \"" + FormatPrintQueueArgs(FfpmPrintQueue).Replace("\"", "") + "\"");               
+					ffpmCmdLine.Append(" -f \"" + AddEscapeToUncPaths(pdlSecure) + "\"");                
+					ffpmCmdLine.Append(" -jt \"" + AddEscapeToUncPaths(jdfSecure) + "\"");                
+					ffpmCmdLine.Append(" -log \"" + AddEscapeToUncPaths(settings.FfpmResultsFullPath) + "\"");
 					WriteToLogFile("Executing: \"" + settings.FfpmCommand + "\"" + 
-						sTgsCmdLine.ToString());
+						ffpmCmdLine.ToString());
 					
 					// Clear the last job's results file, so that it is never read as this job's
 					File.Delete(settings.FfpmResultsFullPath);
 					// Run the FFPM transmit utility to submit the job
-					if (RunCommand(settings.FfpmCommand,sTgsCmdLine.ToString(),
+					if (RunCommand(settings.FfpmCommand,ffpmCmdLine.ToString(),
 						settings.CommandTimeout,ref cmdOutput))
 					{ 
 						// Process FFPM Return Code from results file
