@@ -963,7 +963,7 @@ namespace PdpHotfolder
 			// Last parm is "filename of the private profile INI (.ini) file to search. If this parameter
 			// does not contain a full path to the file, Windows searches for the file in the Windows 
 			// directory." In our case, we are passing the name w/full path in the filename string
-			result=GetPrivateProfileString(section, key, "", rb, 255, fileName);
+			result=GetPrivateProfileString(section, key, "", rb, rb.Length, fileName);
 			return e.GetString(rb, 0, result);
 		}
 		#endregion
